@@ -71,7 +71,7 @@ public class AccountUI : MonoBehaviour
         status = "Finish signing in in your browser.";
     }
 
-    void OnFailed(string message) { status = message; failed = true; }
+    void OnFailed(string message) { status = message; failed = true; code = null; }
 
     void OnSignedIn(string tikTokUsername)
     {
@@ -114,8 +114,8 @@ public class AccountUI : MonoBehaviour
         if (!account.IsSignedIn)
         {
             GUILayout.Label(status);
-            // The code is shown only while it is set. Sign-in and expiry clear it, so the failed
-            // branch becomes reachable.
+            // The code is shown only while it is set. Sign-in, failure and expiry clear it, so the
+            // failed branch becomes reachable.
             if (code != null)
             {
                 GUILayout.Label("Code: " + code);

@@ -172,6 +172,7 @@ public class BattleSpawner2 : MonoBehaviour
 
         while (true)
         {
+            while (!enabled) yield return null;
             StartSingleBattle();
 
             // The first survival check is delayed so a battle cannot end or reinforce before its
@@ -180,6 +181,7 @@ public class BattleSpawner2 : MonoBehaviour
 
             while (battleRunning)
             {
+                while (!enabled) yield return null;
                 battleTick++;
 
                 // Destroyed units are dropped from the lists before the portal check and the

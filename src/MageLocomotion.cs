@@ -410,13 +410,13 @@ public class MageLocomotion : MonoBehaviour
 
         bool hasUnitTarget = target != null && !TargetIsDead();
 
-        PortalHealth targetPortal = enemyPortal != null
-            ? enemyPortal.GetComponent<PortalHealth>()
+        UnitHealth targetPortal = enemyPortal != null
+            ? enemyPortal.GetComponent<UnitHealth>()
             : null;
 
         bool hasPortalTarget =
             targetPortal != null &&
-            !targetPortal.IsDestroyed();
+            !targetPortal.IsDead();
 
         // The target may have died between the start of the cast and this event, so nothing is
         // fired when neither target is valid.

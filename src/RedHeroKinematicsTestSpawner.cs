@@ -638,8 +638,8 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
             $"{WARNING_LOG}RUNNING CONFIGURED SPEED RESTORED | " +
             $"Previous={F(previous)} | " +
             $"RestoredReference={F(spawnConfiguredSpeed)} | " +
-            $"CenterDistance={F(fullRunCenterDistance)} | " +
-            $"SurfaceDistance={F(fullRunSurfaceDistance)}");
+            $"CenterDistance={F(currentCenterDistance)} | " +
+            $"SurfaceDistance={F(currentColliderSurfaceDistance)}");
     }
 
     /// <summary>
