@@ -74,7 +74,8 @@ namespace UnityEngine.AI
 
         public Vector3 destination
         {
-            get => destinationValue;
+            // As in Unity: with no path the agent's own position on the NavMesh is returned.
+            get => hasPathValue ? destinationValue : nextPositionValue;
             set => SetDestination(value);
         }
 

@@ -237,10 +237,19 @@ namespace UnityEngine
                 }
                 return list;
             }
+            if (typeof(Transform).IsAssignableFrom(typeof(T)))
+            {
+                // Transforms are attached, not registered as components: found through their objects.
+                foreach (GameObject go in objects)
+                {
+                    if (!go.destroyed && (includeInactive || go.activeInHierarchy) && go.transform is T t) list.Add(t);
+                }
+                return list;
+            }
             foreach (Component c in components)
             {
                 if (c.destroyed || !(c is T t)) continue;
-                if (!includeInactive && (!c.gameObject.activeInHierarchy || (c is Behaviour b && !b.enabled))) continue;
+                if (!includeInactive && !c.gameObject.activeInHierarchy) continue;
                 list.Add(t);
             }
             return list;
