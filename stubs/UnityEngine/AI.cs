@@ -35,13 +35,11 @@ namespace UnityEngine.AI
         public float speed = 3.5f;
         public float acceleration = 8f;
         public float angularSpeed = 120f;
+        public float radius = 0.5f;
         public float stoppingDistance;
         public bool autoBraking = true;
         public bool updatePosition = true;
         public bool updateRotation = true;
-        public float radius = 0.5f;
-        public float height = 2f;
-        public float baseOffset;
         public int avoidancePriority = 50;
         public ObstacleAvoidanceType obstacleAvoidanceType = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
 
@@ -146,7 +144,7 @@ namespace UnityEngine.AI
                     float target = speed;
                     if (autoBraking)
                     {
-                        target = Mathf.Min(speed, Mathf.Sqrt(2f * acceleration * Mathf.Max(0f, dist - stoppingDistance)) + 0.1f);
+                        target = Mathf.Min(speed, System.MathF.Sqrt(2f * acceleration * Mathf.Max(0f, dist - stoppingDistance)) + 0.1f);
                     }
                     desired = to / dist * target;
                 }

@@ -33,17 +33,9 @@ namespace UnityEngine
         internal readonly List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
         internal readonly Dictionary<string, AnimationClip> clips = new Dictionary<string, AnimationClip>();
 
-        public AnimationClip[] animationClips => clips.Values.ToArray();
-
         public RuntimeAnimatorController Float(string parameter)
         {
             parameters.Add(new AnimatorControllerParameter { name = parameter, type = AnimatorControllerParameterType.Float });
-            return this;
-        }
-
-        public RuntimeAnimatorController Bool(string parameter)
-        {
-            parameters.Add(new AnimatorControllerParameter { name = parameter, type = AnimatorControllerParameterType.Bool });
             return this;
         }
 
@@ -68,7 +60,6 @@ namespace UnityEngine
         public float speed = 1f;
 
         readonly Dictionary<string, float> floats = new Dictionary<string, float>();
-        readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
         AnimationClip playing;
         float clipTime;
 
@@ -76,7 +67,6 @@ namespace UnityEngine
             runtimeAnimatorController != null ? runtimeAnimatorController.parameters.ToArray() : new AnimatorControllerParameter[0];
 
         /// <summary>The clip now playing, or null when idle.</summary>
-        public string CurrentClip => playing?.name;
 
         bool Has(string parameter, AnimatorControllerParameterType type)
         {
@@ -112,13 +102,6 @@ namespace UnityEngine
         }
 
         public float GetFloat(string parameter) => floats.TryGetValue(parameter, out float v) ? v : 0f;
-
-        public void SetBool(string parameter, bool value)
-        {
-            if (Has(parameter, AnimatorControllerParameterType.Bool)) bools[parameter] = value;
-        }
-
-        public bool GetBool(string parameter) => bools.TryGetValue(parameter, out bool v) && v;
 
         internal void Tick(float dt)
         {

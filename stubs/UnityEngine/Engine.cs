@@ -38,14 +38,6 @@ namespace UnityEngine
             public override void Send(SendOrPostCallback d, object state) => Post(d, state);
         }
 
-        sealed class Scheduled
-        {
-            public MonoBehaviour target;
-            public string method;
-            public float at;
-            public float repeat;
-        }
-
         public static float FrameTime = 1f / 60f;
         public static string PersistentDataPath = System.IO.Path.GetTempPath();
         public static Action<string> OpenUrl;
@@ -67,7 +59,6 @@ namespace UnityEngine
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<Component> components = new List<Component>();
         static readonly List<(Object obj, float at)> destroyQueue = new List<(Object, float)>();
-        static readonly List<Scheduled> scheduled = new List<Scheduled>();
         static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
         static readonly Dictionary<(Type, string), MethodInfo> methodCache = new Dictionary<(Type, string), MethodInfo>();
         static readonly FrameContext context = new FrameContext();
@@ -81,7 +72,6 @@ namespace UnityEngine
             objects.Clear();
             components.Clear();
             destroyQueue.Clear();
-            scheduled.Clear();
             scenes.Clear();
             LayerNames.Clear();
             keysDown.Clear();
@@ -171,12 +161,10 @@ namespace UnityEngine
                 inFixedStep = false;
             }
             foreach (AI.NavMeshAgent agent in Live<AI.NavMeshAgent>()) agent.Tick(Time.deltaTime);
-            RunScheduled();
             Call("Update");
-            RunCoroutines(false);
+            RunCoroutines();
             foreach (Animator animator in Live<Animator>()) animator.Tick(Time.deltaTime);
             Call("LateUpdate");
-            RunCoroutines(true);
             foreach (ParticleSystem ps in Live<ParticleSystem>()) ps.Tick(Time.deltaTime);
             foreach (AudioSource source in Live<AudioSource>()) source.Tick(Time.unscaledDeltaTime);
 
@@ -388,38 +376,16 @@ namespace UnityEngine
             return co;
         }
 
-        static void RunCoroutines(bool endOfFrame)
+        static void RunCoroutines()
         {
             foreach (Component c in components.ToArray())
             {
                 if (!(c is MonoBehaviour mb) || mb.coroutines.Count == 0) continue;
                 foreach (Coroutine co in mb.coroutines.ToArray())
                 {
-                    if (!co.done && !co.stopped && !mb.destroyed && co.Ready(endOfFrame)) co.Advance();
+                    if (!co.done && !co.stopped && !mb.destroyed && co.Ready()) co.Advance();
                 }
                 mb.coroutines.RemoveAll(x => x.done || x.stopped);
-            }
-        }
-
-        internal static void Schedule(MonoBehaviour target, string method, float delay, float repeat) =>
-            scheduled.Add(new Scheduled { target = target, method = method, at = Time.time + delay, repeat = repeat });
-
-        internal static void CancelInvokes(MonoBehaviour target, string method) =>
-            scheduled.RemoveAll(s => s.target == target && (method == null || s.method == method));
-
-        static void RunScheduled()
-        {
-            foreach (Scheduled s in scheduled.ToArray())
-            {
-                if (s.target == null)
-                {
-                    scheduled.Remove(s);
-                    continue;
-                }
-                if (Time.time < s.at || !s.target.isActiveAndEnabled) continue;
-                if (s.repeat > 0f) s.at += s.repeat;
-                else scheduled.Remove(s);
-                Message(s.target, s.method, null);
             }
         }
 
@@ -629,22 +595,18 @@ namespace UnityEngine
             stack.Push(routine);
         }
 
-        internal bool Ready(bool endOfFrame)
+        internal bool Ready()
         {
             switch (waitingFor)
             {
-                case WaitForEndOfFrame _:
-                    return endOfFrame;
-                case WaitForSeconds w:
-                    return !endOfFrame && Time.time >= resumeAt;
-                case WaitForSecondsRealtime w:
-                    return !endOfFrame && Time.realtimeSinceStartup >= resumeAt;
+                case WaitForSeconds _:
+                    return Time.time >= resumeAt;
+                case WaitForSecondsRealtime _:
+                    return Time.realtimeSinceStartup >= resumeAt;
                 case Coroutine other:
-                    return !endOfFrame && (other.done || other.stopped);
-                case CustomYieldInstruction custom:
-                    return !endOfFrame && !custom.keepWaiting;
+                    return other.done || other.stopped;
                 default:
-                    return !endOfFrame;
+                    return true;
             }
         }
 
@@ -671,7 +633,7 @@ namespace UnityEngine
                     continue;
                 }
                 object current = top.Current;
-                if (current is IEnumerator nested && !(current is CustomYieldInstruction))
+                if (current is IEnumerator nested)
                 {
                     stack.Push(nested);
                     continue;
@@ -685,44 +647,16 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
+    public sealed class WaitForSecondsRealtime
     {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        public float waitTime;
+        internal readonly float waitTime;
         public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting => false;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
     }
 
     public static class Time
@@ -731,32 +665,25 @@ namespace UnityEngine
         static float unscaledDelta;
 
         public static float time { get; private set; }
-        public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static float timeSinceLevelLoad => time;
-        public static int frameCount { get; private set; }
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static float deltaTime => EngineHost.inFixedStep ? fixedDeltaTime : scaledDelta;
         public static float unscaledDeltaTime => unscaledDelta;
-        public static float smoothDeltaTime => scaledDelta;
 
         internal static void Advance(float step)
         {
             unscaledDelta = step;
             scaledDelta = step * timeScale;
             time += scaledDelta;
-            unscaledTime += step;
             realtimeSinceStartup += step;
-            frameCount++;
         }
 
         internal static void ResetClock()
         {
-            time = unscaledTime = realtimeSinceStartup = fixedTime = 0f;
+            time = realtimeSinceStartup = fixedTime = 0f;
             scaledDelta = unscaledDelta = 0f;
-            frameCount = 0;
             timeScale = 1f;
             fixedDeltaTime = 0.02f;
         }
@@ -764,10 +691,10 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        None = 0,
+        P = 112,
+        F8 = 289,
+        F9 = 290,
     }
 
     public static class Input
@@ -796,9 +723,7 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Write(LogType.Exception, exception.ToString());
         public static void LogException(Exception exception, Object context) => LogException(exception);
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
     }
 
     public static class Application
@@ -837,7 +762,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public bool isLoaded => true;
     }
 
     public static class SceneManager

@@ -45,8 +45,6 @@ namespace UnityEngine
             EngineHost.QueueDestroy(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj) => EngineHost.DestroyNow(obj);
-
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
@@ -70,8 +68,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T[] FindObjectsOfType<T>() where T : Object => EngineHost.FindAll<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => EngineHost.FindAll<T>(false).ToArray();
 
@@ -110,7 +106,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfValue;
 
         public bool activeInHierarchy
@@ -177,12 +172,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -233,8 +222,6 @@ namespace UnityEngine
             return default;
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-
         public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
             bool received = false;
@@ -266,18 +253,6 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (GameObject go in EngineHost.LiveObjects())
-            {
-                if (go.tag == tag && go.activeInHierarchy) list.Add(go);
-            }
-            return list.ToArray();
-        }
     }
 
     public class Component : Object
@@ -302,7 +277,6 @@ namespace UnityEngine
         public bool CompareTag(string t) => owner.tag == t;
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
@@ -310,10 +284,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => owner.SendMessage(methodName);
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
-            owner.SendMessage(methodName, value, options);
     }
 
     public class Behaviour : Component
@@ -335,16 +305,12 @@ namespace UnityEngine
 
         /// <summary>The engine's own reaction when a built-in behaviour is enabled.</summary>
         internal virtual void Enabled() { }
-
-        public bool isActiveAndEnabled => m_Enabled && owner != null && owner.activeInHierarchy && !destroyed;
     }
 
     public class MonoBehaviour : Behaviour
     {
         internal bool started;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-
-        public bool useGUILayout = true;
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineHost.StartCoroutine(this, routine);
 
@@ -353,29 +319,10 @@ namespace UnityEngine
             if (routine != null) routine.stopped = true;
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines)
-            {
-                if (c.root == routine) c.stopped = true;
-            }
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in coroutines) c.stopped = true;
         }
-
-        public void Invoke(string methodName, float time) =>
-            EngineHost.Schedule(this, methodName, time, -1f);
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate) =>
-            EngineHost.Schedule(this, methodName, time, repeatRate);
-
-        public void CancelInvoke() => EngineHost.CancelInvokes(this, null);
-        public void CancelInvoke(string methodName) => EngineHost.CancelInvokes(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -388,7 +335,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
@@ -491,7 +438,6 @@ namespace UnityEngine
 
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -511,12 +457,6 @@ namespace UnityEngine
             if (wasActive != owner.activeInHierarchy) EngineHost.ActiveChanged(owner, wasActive);
         }
 
-        public void SetPositionAndRotation(Vector3 pos, Quaternion rot)
-        {
-            position = pos;
-            rotation = rot;
-        }
-
         public Transform Find(string n)
         {
             foreach (Transform child in children)
@@ -524,15 +464,6 @@ namespace UnityEngine
                 if (child.name == n) return child;
             }
             return null;
-        }
-
-        public bool IsChildOf(Transform other)
-        {
-            for (Transform t = this; t != null; t = t.parentTransform)
-            {
-                if (t == other) return true;
-            }
-            return false;
         }
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
@@ -543,9 +474,6 @@ namespace UnityEngine
             Vector3 s = lossyScale;
             return new Vector3(local.x / s.x, local.y / s.y, local.z / s.z);
         }
-
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
 
@@ -563,8 +491,6 @@ namespace UnityEngine
             if (relativeTo == Space.Self) localRotation = localRotationValue * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
-
-        public void Translate(Vector3 translation) => position += rotation * translation;
 
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);

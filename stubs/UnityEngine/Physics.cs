@@ -9,17 +9,8 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8,
-        FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126,
-    }
 
     public abstract class Collider : Component
     {
@@ -136,45 +127,8 @@ namespace UnityEngine
         public Vector3 angularVelocity;
         public bool isKinematic;
         public bool useGravity = true;
-        public float mass = 1f;
-        public float linearDamping;
-        public float angularDamping = 0.05f;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
-        public RigidbodyConstraints constraints;
-
-        public Vector3 velocity
-        {
-            get => linearVelocity;
-            set => linearVelocity = value;
-        }
-
-        public Vector3 position
-        {
-            get => transform.position;
-            set => transform.position = value;
-        }
-
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
-
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            switch (mode)
-            {
-                case ForceMode.Force: linearVelocity += force / mass * Time.fixedDeltaTime; break;
-                case ForceMode.Acceleration: linearVelocity += force * Time.fixedDeltaTime; break;
-                case ForceMode.Impulse: linearVelocity += force / mass; break;
-                default: linearVelocity += force; break;
-            }
-        }
 
         internal void Step(float dt)
         {
@@ -195,14 +149,11 @@ namespace UnityEngine
         public float distance;
         public Collider collider;
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
 
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers = true;
@@ -230,8 +181,6 @@ namespace UnityEngine
             }
         }
 
-        public static bool GetIgnoreCollision(Collider a, Collider b) => ignored.Contains((a, b));
-
         static bool Accepts(Collider c, int layerMask, QueryTriggerInteraction q)
         {
             if (((1 << c.gameObject.layer) & layerMask) == 0) return false;
@@ -258,13 +207,6 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Candidates(layerMask, queryTriggerInteraction).Where(c => c.DistanceTo(position) <= radius).ToArray();
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

@@ -7,8 +7,6 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f;
-
         /// <summary>The first enabled Camera whose GameObject is tagged "MainCamera".</summary>
         public static Camera main
         {
@@ -38,8 +36,6 @@ namespace UnityEngine
     public class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool interactable = true;
-        public bool blocksRaycasts = true;
     }
 
     public class GUIStyle
@@ -51,8 +47,6 @@ namespace UnityEngine
     {
         public GUIStyle box = new GUIStyle { name = "box" };
     }
-
-    public class GUILayoutOption { }
 
     public static class GUI
     {
@@ -68,19 +62,18 @@ namespace UnityEngine
         static void Record(string kind, string text) =>
             EngineHost.drawingControls.Add(new EngineHost.Control { Kind = kind, Text = text, Enabled = GUI.enabled });
 
-        public static void BeginArea(Rect screenRect) { }
         public static void BeginArea(Rect screenRect, GUIStyle style) { }
         public static void EndArea() { }
 
-        public static void Label(string text, params GUILayoutOption[] options) => Record("Label", text);
+        public static void Label(string text) => Record("Label", text);
 
-        public static bool Button(string text, params GUILayoutOption[] options)
+        public static bool Button(string text)
         {
             Record("Button", text);
             return GUI.enabled && EngineHost.pendingClick == text;
         }
 
-        public static string TextField(string text, params GUILayoutOption[] options)
+        public static string TextField(string text)
         {
             if (EngineHost.pendingText != null && GUI.enabled)
             {
@@ -95,19 +88,6 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public float length { get; private set; }
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip
-            {
-                name = name,
-                samples = lengthSamples,
-                channels = channels,
-                frequency = frequency,
-                length = (float)lengthSamples / frequency,
-            };
     }
 
     public static class AudioListener
@@ -120,15 +100,12 @@ namespace UnityEngine
     {
         public AudioClip clip;
         public float volume = 1f;
-        public float pitch = 1f;
         public bool loop;
         public bool playOnAwake = true;
         public float spatialBlend;
         public float dopplerLevel = 1f;
-        public float minDistance = 1f;
         public float maxDistance = 500f;
         public int priority = 128;
-        public bool mute;
 
         float playedFor;
 
@@ -141,17 +118,12 @@ namespace UnityEngine
         }
 
         public void Stop() => isPlaying = false;
-        public void Pause() => isPlaying = false;
-
-        public void PlayOneShot(AudioClip oneShot) => PlayOneShot(oneShot, 1f);
 
         public void PlayOneShot(AudioClip oneShot, float volumeScale)
         {
             if (oneShot == null) return;
             EngineHost.Sounds.Add(new EngineHost.Sound { Clip = oneShot, Position = transform.position, Volume = volume * volumeScale });
         }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
 
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
@@ -162,13 +134,12 @@ namespace UnityEngine
         internal void Tick(float dt)
         {
             if (!isPlaying || loop || AudioListener.pause) return;
-            playedFor += dt * pitch;
+            playedFor += dt;
             if (playedFor >= clip.length) isPlaying = false;
         }
     }
 
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
     public struct MinMaxCurve
     {
@@ -197,17 +168,7 @@ namespace UnityEngine
         public EmissionModule emission => new EmissionModule(this);
         public TrailModule trails => new TrailModule(this);
 
-        public void Play() => Play(true);
         public void Play(bool withChildren) => isPlaying = true;
-        public void Stop() => isPlaying = false;
-
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
-        {
-            isPlaying = false;
-            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ages.Clear();
-        }
-
-        public void Clear() => ages.Clear();
 
         public void Emit(int count)
         {
@@ -290,7 +251,6 @@ namespace TMPro
     {
         public string text = "";
         public Color color = Color.white;
-        public float fontSize = 36f;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
