@@ -369,14 +369,11 @@ public static class BattleScene
         account.websiteUrl = WebsiteUrl;
         account.feed = feed;
 
-        // The panel subscribes to the account in OnEnable, so it wakes only once it is wired.
         GameObject panel = new GameObject("Account UI");
-        panel.SetActive(false);
         AccountUI accountUI = panel.AddComponent<AccountUI>();
         accountUI.account = account;
         accountUI.feed = feed;
         accountUI.enableAfterSignIn = new Behaviour[] { spawner };
-        panel.SetActive(true);
     }
 
     /// <summary>
