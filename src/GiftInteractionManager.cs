@@ -81,7 +81,7 @@ public class GiftInteractionManager : MonoBehaviour
         AddBonus(team, unitType, 1);
     }
 
-    public void OnGift(string giftName, int coinValue, string team)
+    public BattleSpawner2.UnitType OnGift(string giftName, int coinValue, string team)
     {
         BattleSpawner2.UnitType unitType;
 
@@ -95,6 +95,7 @@ public class GiftInteractionManager : MonoBehaviour
         }
 
         AddBonus(team, unitType, 1);
+        return unitType;
     }
 
     /// <summary>

@@ -100,13 +100,14 @@ public class TikTokLiveFeed : MonoBehaviour
                     break;
 
                 case "gift":
-                    // One bonus unit per repeat; analytics records the gift once with its count.
+                    // One bonus unit per repeat; analytics records the gift once with its count and unit type.
+                    string unitType = null;
                     if (GiftInteractionManager.Instance != null)
                     {
                         for (int i = 0; i < e.repeatCount; i++)
-                            GiftInteractionManager.Instance.OnGift(e.giftName, e.coinValue, e.team);
+                            unitType = GiftInteractionManager.Instance.OnGift(e.giftName, e.coinValue, e.team).ToString();
                     }
-                    BattleAnalyticsManager.ReportGift(e.giftName, e.repeatCount, e.coinValue, e.team, null,
+                    BattleAnalyticsManager.ReportGift(e.giftName, e.repeatCount, e.coinValue, e.team, unitType,
                         GiftInteractionManager.Instance != null && (e.team == "Blue" || e.team == "Red"));
                     break;
 

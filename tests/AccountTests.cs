@@ -142,6 +142,15 @@ public class AccountTests
             Assert.Equal(expected + 2, spawned);
             Assert.Equal(0, gifts.blueBonus.basic);
 
+            // gifts.csv names the unit type each gift became, by its coin tier.
+            server.SendGift("Finger Heart", 5, 1, "Red");
+            Assert.True(Scene.RunUntilReal(() => gifts.redBonus.spearman == 1, 5));
+            EngineHost.PressKey(KeyCode.F9);
+            EngineHost.Step();
+            string[] giftRows = System.IO.File.ReadAllLines(System.IO.Path.Combine(BattleAnalyticsManager.Instance.SessionFolder, "gifts.csv"));
+            Assert.Contains("Rose,1,2,2,1,0,Blue,Golem", giftRows);
+            Assert.Contains("Finger Heart,1,1,5,1,0,Red,Spearman", giftRows);
+
             // 50 likes start the rocket event; a follow starts a barrage.
             RocketTurretController[] turrets = UnityEngine.Object.FindObjectsByType<RocketTurretController>(FindObjectsSortMode.None);
             Assert.Equal(2, turrets.Length);
