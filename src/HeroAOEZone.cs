@@ -18,7 +18,6 @@ public class HeroAOEZone : MonoBehaviour
 
     private DynamicTextData normalText;
     private DynamicTextData critText;
-    private GameObject attacker;
 
     private float timer;
     private float tickTimer;
@@ -49,30 +48,6 @@ public class HeroAOEZone : MonoBehaviour
         tickRate = newTickRate;
         normalText = newNormalText;
         critText = newCritText;
-        attacker = FindCaster();
-    }
-
-    /// <summary>
-    /// The caster does not pass itself, so the zone credits the hero nearest to where it was
-    /// cast, which is the caster standing at its spawn point.
-    /// </summary>
-    private GameObject FindCaster()
-    {
-        GameObject caster = null;
-        float bestSqrDistance = Mathf.Infinity;
-
-        foreach (HeroLocomotion hero in FindObjectsOfType<HeroLocomotion>())
-        {
-            float sqrDistance = (hero.transform.position - transform.position).sqrMagnitude;
-
-            if (sqrDistance < bestSqrDistance)
-            {
-                bestSqrDistance = sqrDistance;
-                caster = hero.gameObject;
-            }
-        }
-
-        return caster;
     }
 
     private void Update()
@@ -111,7 +86,7 @@ public class HeroAOEZone : MonoBehaviour
             if (isCritical)
                 damage *= criticalMultiplier;
 
-            health.TakeDamage(damage, attacker);
+            health.TakeDamage(damage);
             SpawnDamageText(health.transform.position, damage, isCritical);
         }
     }

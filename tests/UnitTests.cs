@@ -41,7 +41,7 @@ public class UnitTests
         Assert.True(zone[0].totalDamageTaken > hero.superAOEMaxDamagePerTick * hero.superAOECriticalMultiplier);
         Assert.Equal(0f, zone[1].totalDamageTaken);
 
-        var credited = new[] { (spearman.gameObject, line, "EliteSpearman"), (bomber.gameObject, blast, "Bomber"), (hero.gameObject, zone, "Hero") };
+        var credited = new[] { (spearman.gameObject, line, "EliteSpearman"), (bomber.gameObject, blast, "Bomber") };
         BattleAnalyticsManager.ForceSave("Test");
         Dictionary<string, Dictionary<string, string>> balance = ReadCsv("unit_type_balance.csv");
         foreach ((GameObject unit, UnitHealth[] targets, string type) in credited)

@@ -9,8 +9,6 @@ namespace Services
 {
     public static class Program
     {
-        private const string Usage = "usage: Services [--website-port N] [--relay-port N]";
-
         private const string Help =
             "commands:\n" +
             "  gift NAME COINS REPEAT TEAM   a gift (NAME may have spaces, TEAM is Blue or Red)\n" +
@@ -20,19 +18,9 @@ namespace Services
             "  help                          this list\n" +
             "  quit                          stop";
 
-        public static int Main(string[] args)
+        public static int Main()
         {
-            int websitePort = ServicesServer.DefaultWebsitePort;
-            int relayPort = ServicesServer.DefaultRelayPort;
-            for (int i = 0; i < args.Length; i += 2)
-            {
-                if (i + 1 < args.Length && args[i] == "--website-port" && int.TryParse(args[i + 1], out websitePort)) continue;
-                if (i + 1 < args.Length && args[i] == "--relay-port" && int.TryParse(args[i + 1], out relayPort)) continue;
-                Console.Error.WriteLine(Usage);
-                return 2;
-            }
-
-            using (var server = new ServicesServer(websitePort, relayPort))
+            using (var server = new ServicesServer())
             {
                 server.Start();
                 Console.WriteLine(Help);

@@ -66,11 +66,6 @@ namespace Services
         /// </summary>
         public string TikTokUsername { get; set; }
 
-        public bool SubscriptionActive
-        {
-            get { lock (gate) return subscriptionActive; }
-        }
-
         /// <summary>
         /// The usernames of the live feeds connected to the relay.
         /// </summary>

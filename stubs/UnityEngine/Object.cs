@@ -51,11 +51,6 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.keptOnLoad = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)EngineHost.Clone(original, null, null, null);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object =>
-            (T)EngineHost.Clone(original, parent, null, null);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)EngineHost.Clone(original, null, position, rotation);
 
@@ -88,8 +83,6 @@ namespace UnityEngine
 
         public int layer;
         public string tag = "Untagged";
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
@@ -236,15 +229,6 @@ namespace UnityEngine
             }
         }
 
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in EngineHost.LiveObjects())
-            {
-                if (go.name == name && go.activeInHierarchy) return go;
-            }
-            return null;
-        }
-
         public static GameObject FindGameObjectWithTag(string tag)
         {
             foreach (GameObject go in EngineHost.LiveObjects())
@@ -276,7 +260,6 @@ namespace UnityEngine
 
         public bool CompareTag(string t) => owner.tag == t;
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
@@ -317,11 +300,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null) routine.stopped = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in coroutines) c.stopped = true;
         }
     }
 
@@ -492,7 +470,6 @@ namespace UnityEngine
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
 
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)

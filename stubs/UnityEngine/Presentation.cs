@@ -93,7 +93,6 @@ namespace UnityEngine
     public static class AudioListener
     {
         public static bool pause { get; set; }
-        public static float volume { get; set; } = 1f;
     }
 
     public class AudioSource : Behaviour
@@ -104,8 +103,6 @@ namespace UnityEngine
         public bool playOnAwake = true;
         public float spatialBlend;
         public float dopplerLevel = 1f;
-        public float maxDistance = 500f;
-        public int priority = 128;
 
         float playedFor;
 
@@ -250,7 +247,6 @@ namespace TMPro
     public class TMP_Text : Behaviour
     {
         public string text = "";
-        public Color color = Color.white;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
