@@ -7,7 +7,8 @@ using TMPro;
 /// The battle scene, built in code as the editor would have saved it: ground, portals, spawn
 /// points, the spawner with a red and a blue prefab for every unit type, projectile prefabs,
 /// turrets, the managers each on its own root object, the account with its panel, the live feed,
-/// the camera and the portal UI. Tests build their scenes with this same code.
+/// the camera, the portal UI and the developer's test components. Tests build their scenes with
+/// this same code.
 /// </summary>
 public static class BattleScene
 {
@@ -27,6 +28,12 @@ public static class BattleScene
     /// </summary>
     public static string RelayHost = "127.0.0.1";
     public static int RelayPort = 5090;
+
+    /// <summary>
+    /// The developer's test component that sign-in switches on in BattleSpawner2's place:
+    /// "BattleSpawnerTest", "RedHeroKinematicsTestSpawner" or "BattleSpawner"; null for the battle.
+    /// </summary>
+    public static string TestComponent;
 
     /// <summary>
     /// Names the layers (a project setting, so not part of the scene) and registers the builder,
@@ -165,6 +172,8 @@ public static class BattleScene
 
         GameObject[] redUnits = new GameObject[7];
         GameObject[] blueUnits = new GameObject[7];
+        // What the kinematics test switches off, so that only its hero and golems act.
+        GameObject[] portalsAndTurrets = new GameObject[6];
 
         foreach (bool red in new[] { true, false })
         {
@@ -245,6 +254,9 @@ public static class BattleScene
             rocketTurret.tag = team;
             rocketTurret.transform.position = new Vector3(8f, 0f, 35f * side);
             RocketTurretController rocketController = rocketTurret.AddComponent<RocketTurretController>();
+            portalsAndTurrets[red ? 0 : 3] = portal;
+            portalsAndTurrets[red ? 1 : 4] = turret;
+            portalsAndTurrets[red ? 2 : 5] = rocketTurret;
             rocketController.enemyLayer = enemyMask;
             rocketController.groundLayer = groundMask;
             rocketController.projectilePrefab = rocket;
@@ -320,6 +332,15 @@ public static class BattleScene
             }
         }
 
+        // ----- The developer's test components, each switched off on its own object. The one that
+        // TestComponent names is active, and sign-in switches it on in the spawner's place.
+
+        BattleSpawnerTest stressTest = PlaceTestComponent<BattleSpawnerTest>();
+        stressTest.redSpawnPoint = spawner.redSpawnPoint;
+        stressTest.blueSpawnPoint = spawner.blueSpawnPoint;
+        stressTest.redPortal = spawner.redPortal;
+        stressTest.bluePortal = spawner.bluePortal;
+
         foreach (BattleSpawner2.UnitType type in Enum.GetValues<BattleSpawner2.UnitType>())
         {
             spawner.unitPrefabs.Add(new BattleSpawner2.UnitPrefabData
@@ -328,7 +349,31 @@ public static class BattleScene
                 redPrefab = redUnits[(int)type],
                 bluePrefab = blueUnits[(int)type]
             });
+            stressTest.unitPrefabs.Add(new BattleSpawnerTest.UnitPrefabData
+            {
+                unitType = Enum.Parse<BattleSpawnerTest.UnitType>(type.ToString()),
+                redPrefab = redUnits[(int)type],
+                bluePrefab = blueUnits[(int)type]
+            });
         }
+
+        RedHeroKinematicsTestSpawner kinematicsTest = PlaceTestComponent<RedHeroKinematicsTestSpawner>();
+        kinematicsTest.redHeroPrefab = redUnits[(int)BattleSpawner2.UnitType.Hero];
+        kinematicsTest.blueBasicGolemPrefab = blueUnits[(int)BattleSpawner2.UnitType.Golem];
+        kinematicsTest.redHeroSpawnPoint = spawner.redSpawnPoint;
+        kinematicsTest.fallbackBlueSpawnPoint = spawner.blueSpawnPoint;
+        kinematicsTest.sceneObjectsToDisable = portalsAndTurrets;
+
+        BattleSpawner firstSpawner = PlaceTestComponent<BattleSpawner>();
+        firstSpawner.redUnitsToSpawn.Add(new BattleSpawner.UnitSpawnData { unitName = "RedGolem", prefab = redUnits[(int)BattleSpawner2.UnitType.Golem], count = 2 });
+        firstSpawner.redUnitsToSpawn.Add(new BattleSpawner.UnitSpawnData { unitName = "RedRanger", prefab = redUnits[(int)BattleSpawner2.UnitType.Ranger], count = 1 });
+        firstSpawner.blueUnitsToSpawn.Add(new BattleSpawner.UnitSpawnData { unitName = "BlueMage", prefab = blueUnits[(int)BattleSpawner2.UnitType.Mage], count = 2 });
+        firstSpawner.redSpawnPoint = spawner.redSpawnPoint;
+        firstSpawner.blueSpawnPoint = spawner.blueSpawnPoint;
+        firstSpawner.redPortal = spawner.redPortal;
+        firstSpawner.bluePortal = spawner.bluePortal;
+
+        Behaviour picked = Array.Find(new Behaviour[] { stressTest, kinematicsTest, firstSpawner }, b => b.name == TestComponent);
 
         // ----- The other managers, each on its own root object.
 
@@ -373,7 +418,7 @@ public static class BattleScene
         AccountUI accountUI = panel.AddComponent<AccountUI>();
         accountUI.account = account;
         accountUI.feed = feed;
-        accountUI.enableAfterSignIn = new Behaviour[] { spawner };
+        accountUI.enableAfterSignIn = new Behaviour[] { picked != null ? picked : spawner };
     }
 
     /// <summary>
@@ -398,6 +443,19 @@ public static class BattleScene
         unit.AddComponent<UnitHealth>();
 
         return unit.AddComponent<T>();
+    }
+
+    /// <summary>
+    /// A test component on its own object, switched off. The object is active only when
+    /// TestComponent names the component, so that no other one wakes.
+    /// </summary>
+    static T PlaceTestComponent<T>() where T : Behaviour
+    {
+        GameObject holder = new GameObject(typeof(T).Name);
+        holder.SetActive(typeof(T).Name == TestComponent);
+        T component = holder.AddComponent<T>();
+        component.enabled = false;
+        return component;
     }
 
     /// <summary>

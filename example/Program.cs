@@ -11,7 +11,8 @@ using UnityEngine;
 /// Plays the Unity player's part: loads the battle scene and runs its frame loop, paced to the
 /// clock. The log is printed as it comes; AccountUI's panel is printed whenever it changes. Typed
 /// lines: a button's text clicks that button, "type TEXT" fills the text field, a key's name
-/// (P, F8, F9) presses that key. "--seconds N" runs N game seconds unpaced, then exits.
+/// (P, F8, F9) presses that key. "--seconds N" runs N game seconds unpaced, then exits. "--test NAME"
+/// puts that developer test component in BattleSpawner2's place (BattleScene.TestComponent).
 /// </summary>
 public static class Program
 {
@@ -24,6 +25,8 @@ public static class Program
     {
         int index = Array.IndexOf(args, "--seconds");
         float seconds = index >= 0 ? float.Parse(args[index + 1], System.Globalization.CultureInfo.InvariantCulture) : -1f;
+        int test = Array.IndexOf(args, "--test");
+        BattleScene.TestComponent = test >= 0 ? args[test + 1] : null;
 
         EngineHost.PersistentDataPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BattleExample");

@@ -12,7 +12,8 @@ public static class Scene
     public static StringWriter Log;
     public static string DataPath;
 
-    public static void Load(int seed = 1)
+    /// <summary>The scene, with the developer's test component picked as the start's --test picks it.</summary>
+    public static void Load(int seed = 1, string testComponent = null)
     {
         EngineHost.Reset();
         Log = new StringWriter();
@@ -20,6 +21,7 @@ public static class Scene
         DataPath = Directory.CreateTempSubdirectory("battle-tests").FullName;
         EngineHost.PersistentDataPath = DataPath;
         UnityEngine.Random.InitState(seed);
+        BattleScene.TestComponent = testComponent;
         BattleScene.Register();
         EngineHost.LoadScene(BattleScene.Name);
     }
@@ -33,6 +35,12 @@ public static class Scene
         BattleSpawner2 spawner = Find<BattleSpawner2>();
         spawner.enabled = true;
         return spawner;
+    }
+
+    /// <summary>Switches on what sign-in switches on (AccountUI.enableAfterSignIn), as sign-in would.</summary>
+    public static void SignIn()
+    {
+        foreach (Behaviour behaviour in Find<AccountUI>().enableAfterSignIn) behaviour.enabled = true;
     }
 
     /// <summary>A prefab of the scene's inactive prefab root, such as "Red Golem" or "Bomb".</summary>

@@ -6,25 +6,19 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The developer's test components placed in the battle scene (the staged stress test, the red
-/// hero kinematics observer, the plain battle spawner) and the spawner's direct live-gift spawn,
-/// each pointed at the scene's own prefabs, spawn points and portals.
+/// The developer's test components of the battle scene (the staged stress test, the red hero
+/// kinematics observer, the plain battle spawner), each picked as the start picks it and switched
+/// on as sign-in would, and the spawner's direct live-gift spawn.
 /// </summary>
 public class TestModeTests
 {
     [Fact]
     public void StressTestRunsEachStageToItsEndWritesItsRowAndLeavesNothingBehind()
     {
-        Scene.Load();
-        BattleSpawnerTest test = PlaceStressTest();
-        test.customStages = new List<BattleSpawnerTest.StressStage>
-        {
+        PickStressTest(
             Stage("Golems", 40f, (BattleSpawnerTest.UnitType.Golem, 2)),
-            Stage("Shooters", 3f, (BattleSpawnerTest.UnitType.Ranger, 1), (BattleSpawnerTest.UnitType.Mage, 1))
-        };
-        EngineHost.Step();
-
-        test.StartStressTest();
+            Stage("Shooters", 3f, (BattleSpawnerTest.UnitType.Ranger, 1), (BattleSpawnerTest.UnitType.Mage, 1)));
+        Scene.SignIn();
 
         Assert.True(Scene.RunUntil(() => Scene.Log.ToString().Contains("[STRESS TEST COMPLETE]"), 60f));
         Assert.False(Scene.Find<BattleSpawner2>().enabled);
@@ -47,17 +41,13 @@ public class TestModeTests
     [Fact]
     public void StressTestAbortStopsTheRunMidSpawnWithoutARowAndMidFightAsAborted()
     {
-        Scene.Load();
-        BattleSpawnerTest test = PlaceStressTest();
-        test.spawnBatchSize = 1;
-        test.customStages = new List<BattleSpawnerTest.StressStage>
-        {
+        BattleSpawnerTest test = PickStressTest(
             Stage("Throwers", 60f, (BattleSpawnerTest.UnitType.Bomber, 2), (BattleSpawnerTest.UnitType.EliteSpearman, 2)),
-            Stage("Never", 60f, (BattleSpawnerTest.UnitType.Golem, 1))
-        };
+            Stage("Never", 60f, (BattleSpawnerTest.UnitType.Golem, 1)));
+        test.spawnBatchSize = 1;
+        Scene.SignIn();
         EngineHost.Step();
 
-        test.StartStressTest();
         test.AbortStressTest();
 
         Assert.True(Scene.RunUntil(() => Scene.Log.ToString().Contains("[STRESS TEST ABORTED]"), 1f));
@@ -83,25 +73,15 @@ public class TestModeTests
     [Fact]
     public void KinematicsSpawnerSendsDistantGolemsOneAfterAnotherAndLogsEachEncounter()
     {
-        Scene.Load();
-        BattleSpawner2 spawner = Scene.StartSpawner();
-        RedHeroKinematicsTestSpawner test = Place<RedHeroKinematicsTestSpawner>("Red Hero Kinematics Test");
-        test.redHeroPrefab = Scene.Prefab("Red Hero");
-        test.blueBasicGolemPrefab = Scene.Prefab("Blue Golem");
-        test.redHeroSpawnPoint = spawner.redSpawnPoint;
-        test.fallbackBlueSpawnPoint = spawner.blueSpawnPoint;
+        Scene.Load(testComponent: nameof(RedHeroKinematicsTestSpawner));
+        RedHeroKinematicsTestSpawner test = Scene.Find<RedHeroKinematicsTestSpawner>();
         test.delayBetweenEnemies = 1f;
-        test.sceneObjectsToDisable = new[] { spawner.redPortal.gameObject, spawner.bluePortal.gameObject }
-            .Concat(UnityEngine.Object.FindObjectsByType<TurretController>(FindObjectsSortMode.None).Select(t => t.gameObject))
-            .Concat(UnityEngine.Object.FindObjectsByType<RocketTurretController>(FindObjectsSortMode.None).Select(t => t.gameObject))
-            .ToArray();
-
-        test.gameObject.SetActive(true);
+        Scene.SignIn();
 
         Assert.True(Scene.RunUntil(() => Scene.Log.ToString().Contains("Encounter=2 | Event=EncounterEnded"), 60f));
         UnityEngine.Object.Destroy(test.gameObject);
         EngineHost.Step();
-        Assert.False(spawner.enabled);
+        Assert.Equal(6, test.sceneObjectsToDisable.Count(o => o != null && !o.activeSelf));
         Assert.DoesNotContain("BATTLESPAWNER2 VERSION ACTIVE", Scene.Log.ToString());
         List<string[]> events = CsvRows(File.ReadAllText(Path.Combine(Scene.DataPath, "RedHeroKinematicsEvents.csv")));
         Assert.Equal("encounter", events[0][0]);
@@ -124,23 +104,10 @@ public class TestModeTests
     [Fact]
     public void BattleSpawnerSpawnsEachListOnceAimedAtTheEnemyPortalAndALivingEnemy()
     {
-        Scene.Load();
+        Scene.Load(testComponent: nameof(BattleSpawner));
         BattleSpawner2 scene = Scene.Find<BattleSpawner2>();
-        BattleSpawner spawner = Place<BattleSpawner>("Battle Spawner Test");
-        spawner.redUnitsToSpawn = new List<BattleSpawner.UnitSpawnData>
-        {
-            new BattleSpawner.UnitSpawnData { unitName = "RedGolem", prefab = Scene.Prefab("Red Golem"), count = 2 },
-            new BattleSpawner.UnitSpawnData { unitName = "RedRanger", prefab = Scene.Prefab("Red Ranger"), count = 1 }
-        };
-        spawner.blueUnitsToSpawn = new List<BattleSpawner.UnitSpawnData>
-        {
-            new BattleSpawner.UnitSpawnData { unitName = "BlueMage", prefab = Scene.Prefab("Blue Mage"), count = 2 }
-        };
-        spawner.redSpawnPoint = scene.redSpawnPoint;
-        spawner.blueSpawnPoint = scene.blueSpawnPoint;
-        spawner.redPortal = GameObject.FindGameObjectWithTag("RedPortal").transform;
-        spawner.bluePortal = GameObject.FindGameObjectWithTag("BluePortal").transform;
-        spawner.gameObject.SetActive(true);
+        BattleSpawner spawner = Scene.Find<BattleSpawner>();
+        Scene.SignIn();
 
         EngineHost.Step();
 
@@ -208,42 +175,20 @@ public class TestModeTests
     }
 
     /// <summary>
-    /// The stress test placed in the scene as the developer would, set to the scene spawner's spawn
-    /// points, portals and prefabs, with short timings and a custom plan started by hand.
+    /// The scene's stress test, picked as the start picks it, with short timings and a custom plan
+    /// in place of the built-in one; the caller switches it on, and it starts by itself.
     /// </summary>
-    static BattleSpawnerTest PlaceStressTest()
+    static BattleSpawnerTest PickStressTest(params BattleSpawnerTest.StressStage[] stages)
     {
-        BattleSpawner2 spawner = Scene.Find<BattleSpawner2>();
-        BattleSpawnerTest test = Place<BattleSpawnerTest>("Battle Spawner Test");
-        test.redSpawnPoint = spawner.redSpawnPoint;
-        test.blueSpawnPoint = spawner.blueSpawnPoint;
-        test.redPortal = spawner.redPortal;
-        test.bluePortal = spawner.bluePortal;
-        test.unitPrefabs = spawner.unitPrefabs.Select(p => new BattleSpawnerTest.UnitPrefabData
-        {
-            unitType = Enum.Parse<BattleSpawnerTest.UnitType>(p.unitType.ToString()),
-            redPrefab = p.redPrefab,
-            bluePrefab = p.bluePrefab
-        }).ToList();
-        test.startAutomatically = false;
+        Scene.Load(testComponent: nameof(BattleSpawnerTest));
+        BattleSpawnerTest test = Scene.Find<BattleSpawnerTest>();
         test.useBuiltInStressPlan = false;
+        test.customStages = stages.ToList();
         test.spawnRadius = 3f;
         test.firstStageDelay = 0f;
         test.activationGracePeriod = 0.2f;
         test.cleanupPause = 0.2f;
-        test.gameObject.SetActive(true);
         return test;
-    }
-
-    /// <summary>
-    /// A component on a new object of the loaded scene whose fields are set before it wakes, as
-    /// for one placed in the editor; the caller activates it.
-    /// </summary>
-    static T Place<T>(string name) where T : Component
-    {
-        GameObject placed = new GameObject(name);
-        placed.SetActive(false);
-        return placed.AddComponent<T>();
     }
 
     static BattleSpawnerTest.StressStage Stage(string name, float duration, params (BattleSpawnerTest.UnitType type, int count)[] units)
