@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
 using TMPro;
@@ -173,7 +174,7 @@ public static class BattleScene
         GameObject[] redUnits = new GameObject[7];
         GameObject[] blueUnits = new GameObject[7];
         // What the kinematics test switches off, so that only its hero and golems act.
-        GameObject[] portalsAndTurrets = new GameObject[6];
+        List<GameObject> portalsAndTurrets = new List<GameObject>();
 
         foreach (bool red in new[] { true, false })
         {
@@ -254,9 +255,6 @@ public static class BattleScene
             rocketTurret.tag = team;
             rocketTurret.transform.position = new Vector3(8f, 0f, 35f * side);
             RocketTurretController rocketController = rocketTurret.AddComponent<RocketTurretController>();
-            portalsAndTurrets[red ? 0 : 3] = portal;
-            portalsAndTurrets[red ? 1 : 4] = turret;
-            portalsAndTurrets[red ? 2 : 5] = rocketTurret;
             rocketController.enemyLayer = enemyMask;
             rocketController.groundLayer = groundMask;
             rocketController.projectilePrefab = rocket;
@@ -264,6 +262,7 @@ public static class BattleScene
             rocketController.shootPoint = Child(rocketController.turretHead.gameObject, "Shoot Point", new Vector3(0f, 0f, 1f)).transform;
             rocketController.normalDamageText = damageText;
             rocketController.critTextData = critText;
+            portalsAndTurrets.AddRange(new[] { portal, turret, rocketTurret });
 
             // Unit prefabs, indexed by BattleSpawner2.UnitType.
             GameObject[] units = red ? redUnits : blueUnits;
@@ -362,7 +361,7 @@ public static class BattleScene
         kinematicsTest.blueBasicGolemPrefab = blueUnits[(int)BattleSpawner2.UnitType.Golem];
         kinematicsTest.redHeroSpawnPoint = spawner.redSpawnPoint;
         kinematicsTest.fallbackBlueSpawnPoint = spawner.blueSpawnPoint;
-        kinematicsTest.sceneObjectsToDisable = portalsAndTurrets;
+        kinematicsTest.sceneObjectsToDisable = portalsAndTurrets.ToArray();
 
         BattleSpawner firstSpawner = PlaceTestComponent<BattleSpawner>();
         firstSpawner.redUnitsToSpawn.Add(new BattleSpawner.UnitSpawnData { unitName = "RedGolem", prefab = redUnits[(int)BattleSpawner2.UnitType.Golem], count = 2 });

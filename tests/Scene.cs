@@ -32,9 +32,8 @@ public static class Scene
     /// <summary>The spawner, enabled as sign-in would.</summary>
     public static BattleSpawner2 StartSpawner()
     {
-        BattleSpawner2 spawner = Find<BattleSpawner2>();
-        spawner.enabled = true;
-        return spawner;
+        SignIn();
+        return Find<BattleSpawner2>();
     }
 
     /// <summary>Switches on what sign-in switches on (AccountUI.enableAfterSignIn), as sign-in would.</summary>
