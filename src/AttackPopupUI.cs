@@ -66,7 +66,7 @@ public class AttackPopupUI : MonoBehaviour
             // at the same time.
             t = EaseOutBack(t);
 
-            float x = Mathf.Lerp(
+            float x = Mathf.LerpUnclamped(
                 offScreenX,
                 overshootX,
                 t
@@ -76,7 +76,7 @@ public class AttackPopupUI : MonoBehaviour
 
             popupImage.localScale =
                 Vector3.one *
-                Mathf.Lerp(
+                Mathf.LerpUnclamped(
                     scalePunch,
                     1f,
                     t

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -89,6 +90,9 @@ public class BlueHeroLocomotion : MonoBehaviour
 
     private bool isAttacking;
     private bool rootMotionActive;
+
+    // Units already damaged by the current hit, so several colliders of one enemy count once.
+    private readonly HashSet<UnitHealth> damagedThisHit = new HashSet<UnitHealth>();
 
     private void Start()
     {
@@ -519,13 +523,18 @@ public class BlueHeroLocomotion : MonoBehaviour
     }
 
     /// <summary>
-    /// Animation event that releases the attack lock; also clears root motion in case
+    /// Animation event that releases the attack lock; also ends root motion in case
     /// EndRootMotionAttack was not called.
     /// </summary>
     public void EndAttack()
     {
         isAttacking = false;
-        rootMotionActive = false;
+
+        if (rootMotionActive)
+        {
+            EndRootMotionAttack();
+        }
+
         attackLockTimer = 0f;
 
         SetAnimatorSpeed(0f);
@@ -568,6 +577,8 @@ public class BlueHeroLocomotion : MonoBehaviour
 
     private void DealConeDamage(float angle, float radius, bool comboDamage)
     {
+        damagedThisHit.Clear();
+
         Collider[] hits = Physics.OverlapSphere(
             transform.position,
             radius,
@@ -606,13 +617,14 @@ public class BlueHeroLocomotion : MonoBehaviour
     /// </summary>
     private void DealCircleDamage(float radius, bool comboDamage)
     {
+        damagedThisHit.Clear();
+
         Collider[] hits = Physics.OverlapSphere(
             transform.position,
             radius,
             enemyLayer
         );
 
-        // A unit with several colliders in range takes damage once per collider.
         foreach (Collider hit in hits)
         {
             DamageEnemy(hit, comboDamage);
@@ -633,7 +645,9 @@ public class BlueHeroLocomotion : MonoBehaviour
             return;
         }
 
-        if (enemyHealth.IsDead())
+        // The hero itself, and a portal, which AttackEnemyPortal damages directly, are skipped.
+        if (enemyHealth.IsDead() || enemyHealth == myHealth || IsPortal(enemyHealth.gameObject) ||
+            !damagedThisHit.Add(enemyHealth))
         {
             return;
         }

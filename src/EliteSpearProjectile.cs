@@ -311,7 +311,9 @@ public class EliteSpearProjectile : MonoBehaviour
 
     bool TryHitEnemy(Collider other, Vector3 hitPoint)
     {
-        if (other == null)
+        // A spent spear waits for its deferred Destroy; trigger callbacks still arriving until then
+        // must not strike past maxHits.
+        if (other == null || hitCount >= maxHits)
             return false;
 
         // Layer test is repeated here because OnTriggerEnter reports any collider, not only those

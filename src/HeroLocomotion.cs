@@ -969,7 +969,8 @@ public class HeroLocomotion : MonoBehaviour
                 continue;
             }
 
-            if (enemyHealth == myHealth)
+            // A portal takes its damage directly in AttackEnemyPortal, not from the slash.
+            if (enemyHealth == myHealth || IsPortal(enemyHealth.gameObject))
             {
                 continue;
             }
@@ -1199,7 +1200,8 @@ public class HeroLocomotion : MonoBehaviour
                 continue;
             }
 
-            if (enemyHealth == myHealth)
+            // As with a slash, a portal takes its damage directly in AttackEnemyPortal.
+            if (enemyHealth == myHealth || IsPortal(enemyHealth.gameObject))
             {
                 continue;
             }
@@ -1265,9 +1267,7 @@ public class HeroLocomotion : MonoBehaviour
 
         foreach (Collider enemyCollider in enemies)
         {
-            // Uses the first collider on the hit object, which may differ from the one overlapped
-            // when an object has several.
-            Collider col = enemyCollider.GetComponent<Collider>();
+            Collider col = enemyCollider;
 
             if (col == null)
             {

@@ -86,6 +86,7 @@ public class RangerLocomotion : MonoBehaviour
     bool currentShotIsCritical = false;
     bool isShooting = false;
     bool shouldRetreatAfterShot = false;
+    bool isRetreating = false;
 
     void Start()
     {
@@ -234,6 +235,7 @@ public class RangerLocomotion : MonoBehaviour
         if (target == null || agent == null)
             return;
 
+        isRetreating = false;
         agent.isStopped = false;
         FaceMovementDirection(walkYawOffset);
 
@@ -258,7 +260,11 @@ public class RangerLocomotion : MonoBehaviour
 
     void ShootTarget(float sqrDistanceToTarget)
     {
-        StopMovement();
+        // A retreat that EndShoot started runs to its point before the archer stands still again.
+        isRetreating = isRetreating && (agent.pathPending || agent.remainingDistance > agent.stoppingDistance);
+
+        if (!isRetreating)
+            StopMovement();
         FaceTargetSmooth(shootYawOffset);
 
         float minimumSafeDistanceSqr =
@@ -434,7 +440,7 @@ public class RangerLocomotion : MonoBehaviour
 
         if (NavMesh.SamplePosition(retreatTarget, out NavMeshHit hit, retreatDistance, NavMesh.AllAreas))
         {
-            agent.SetDestination(hit.position);
+            isRetreating = agent.SetDestination(hit.position);
         }
 
         FaceTargetSmooth(shootYawOffset);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -704,8 +705,8 @@ public class RedBasicLocomotion : MonoBehaviour
 
     /// <summary>
     /// Hits every living UnitHealth whose collider lies inside attackRadius and the forward cone,
-    /// using the currentDamage chosen earlier. Each collider is handled separately, so a unit with
-    /// several colliders in the cone takes the damage once per collider.
+    /// using the currentDamage chosen earlier. A unit with several colliders in the cone takes the
+    /// damage once, and the golem's own UnitHealth is skipped.
     /// </summary>
     public void DealDamage()
     {
@@ -716,6 +717,9 @@ public class RedBasicLocomotion : MonoBehaviour
         {
             return;
         }
+
+        HashSet<UnitHealth> damaged =
+            new HashSet<UnitHealth>();
 
         Collider[] hits =
             Physics.OverlapSphere(
@@ -770,7 +774,11 @@ public class RedBasicLocomotion : MonoBehaviour
 
             if (
                 target != null &&
-                !target.IsDead()
+                target != myHealth &&
+                !target.IsDead() &&
+                damaged.Add(
+                    target
+                )
             )
             {
                 target.TakeDamage(

@@ -354,6 +354,10 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
                 WriteEncounterSummary("Enemy died");
             }
 
+            // The encounter is over, so FixedUpdate stops observing a dead golem that is not yet
+            // destroyed.
+            enemySpawned = false;
+
             // waitingForNextEnemy makes sure the delay is set only on the first dead step. Without
             // it, nextEnemyTime would move forward every step and the next enemy would never
             // spawn.

@@ -569,8 +569,9 @@ public class RocketTurretController : MonoBehaviour
     }
 
     /// <summary>
-    /// Velocity source order is Rigidbody first, then an active on-mesh NavMeshAgent, then facing
-    /// times fallbackTargetSpeed. A stationary unit without either still gets led forward.
+    /// Velocity source order is a non-kinematic Rigidbody first, then an active on-mesh
+    /// NavMeshAgent, then facing times fallbackTargetSpeed. A stationary unit without either still
+    /// gets led forward.
     /// </summary>
     private Vector3 GetTargetVelocity(Transform target)
     {
@@ -585,7 +586,7 @@ public class RocketTurretController : MonoBehaviour
             rb = target.GetComponentInParent<Rigidbody>();
         }
 
-        if (rb != null)
+        if (rb != null && !rb.isKinematic)
         {
             return rb.linearVelocity;
         }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -439,14 +440,15 @@ public class SpearmanLocomotion : MonoBehaviour
 
     /// <summary>
     /// Called from animation events. Hits every living enemy within the cone, using the damage
-    /// rolled in PlayRandomAttack; a unit with several colliders in the cone is damaged once per
-    /// collider.
+    /// rolled in PlayRandomAttack; a unit with several colliders in the cone is damaged once. The
+    /// spearman itself and portals, which AttackEnemyPortal damages directly, are skipped.
     /// </summary>
     public void DealDamage()
     {
         if (myHealth != null && myHealth.IsDead())
             return;
 
+        HashSet<UnitHealth> damaged = new HashSet<UnitHealth>();
         Collider[] hits = Physics.OverlapSphere(transform.position, attackRadius, enemyLayer);
 
         foreach (Collider hit in hits)
@@ -464,7 +466,8 @@ public class SpearmanLocomotion : MonoBehaviour
                 if (health == null)
                     health = hit.GetComponentInChildren<UnitHealth>(true);
 
-                if (health != null && !health.IsDead())
+                if (health != null && health != myHealth && !IsPortal(health.gameObject) &&
+                    !health.IsDead() && damaged.Add(health))
                 {
                     health.TakeDamage(currentDamage, gameObject);
                     SpawnHitEffect(hit.transform.position);

@@ -227,8 +227,8 @@ public class TurretController : MonoBehaviour
     }
 
     /// <summary>
-    /// Velocity source order: Rigidbody, then an active NavMeshAgent on the NavMesh, then an
-    /// assumed forward speed, so a target with neither is still led.
+    /// Velocity source order: a non-kinematic Rigidbody, then an active NavMeshAgent on the
+    /// NavMesh, then an assumed forward speed, so a target with neither is still led.
     /// </summary>
     private Vector3 GetTargetVelocity(Transform target)
     {
@@ -244,7 +244,7 @@ public class TurretController : MonoBehaviour
             rb = target.GetComponentInParent<Rigidbody>();
         }
 
-        if (rb != null)
+        if (rb != null && !rb.isKinematic)
         {
             return rb.linearVelocity;
         }

@@ -24,6 +24,9 @@ public class TurretProjectile : MonoBehaviour
 
     private Vector3 travelDirection;
 
+    // Set on the first impact; Destroy is deferred, so later triggers this step must not hit again.
+    private bool spent;
+
     /// <summary>
     /// Must be called right after Instantiate; until then speed and direction are zero and Update
     /// moves nothing.
@@ -85,10 +88,16 @@ public class TurretProjectile : MonoBehaviour
 
     private void OnTriggerEnter(Collider other)
     {
+        if (spent)
+        {
+            return;
+        }
+
         // Unity layer mask test: bit N of the mask matches layer N. Ground is checked first so
         // terrain stops the shot before any unit check runs.
         if (((1 << other.gameObject.layer) & groundLayer) != 0)
         {
+            spent = true;
             SpawnImpact();
             Destroy(gameObject);
             return;
@@ -120,6 +129,7 @@ public class TurretProjectile : MonoBehaviour
             finalDamage *= criticalMultiplier;
         }
 
+        spent = true;
         health.TakeDamage(finalDamage);
         SpawnDamageText(other.transform.position, finalDamage, isCritical);
 

@@ -92,12 +92,18 @@ public class RocketTests
     }
 
     [Fact]
-    public void PlainTurretShootsEnemiesInRange()
+    public void PlainTurretShootsEnemiesInRangeEachShotHittingOne()
     {
         Scene.Load();
-        UnitHealth enemy = Scene.Spawn("Blue Golem", new Vector3(-8f, 0f, -18f)).GetComponent<UnitHealth>();
+        TurretController turret = Object.FindObjectsByType<TurretController>(FindObjectsSortMode.None).Single(t => t.CompareTag("Red"));
+        turret.minDamage = turret.maxDamage = 10f;
+        turret.criticalChance = 0f;
+        // Two enemies on one spot: the shot enters both in the same physics step.
+        UnitHealth[] enemies = new[] { Scene.Spawn("Blue Golem", new Vector3(-8f, 0f, -18f)), Scene.Spawn("Blue Golem", new Vector3(-8f, 0f, -18f)) }
+            .Select(g => g.GetComponent<UnitHealth>()).ToArray();
 
-        Assert.True(Scene.RunUntil(() => enemy.totalDamageTaken > 0f, 3f));
+        Assert.True(Scene.RunUntil(() => enemies.Sum(e => e.totalDamageTaken) > 0f, 3f));
+        Assert.Equal(10f, enemies.Sum(e => e.totalDamageTaken));
         Assert.Contains(EngineHost.Sounds, s => s.Clip.name == "Turret Shot");
     }
 

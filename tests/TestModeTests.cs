@@ -99,6 +99,9 @@ public class TestModeTests
             Assert.Single(own.Select(e => e[6] + "," + e[8]).Distinct());
             Assert.Contains(samples, s => s[1] == encounter);
         }
+        // The first golem dies before contact, which ends its encounter: no sample follows.
+        Assert.Equal("EnemyDiedBeforeContact", events.Where(e => e[0] == "1").SkipLast(1).Last()[1]);
+        Assert.DoesNotContain(samples, s => s[1] == "1" && Number(s[0]) > Number(events.Last(e => e[0] == "1")[2]));
     }
 
     [Fact]

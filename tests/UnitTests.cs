@@ -20,7 +20,8 @@ public class UnitTests
         BomberLocomotion bomber = Red<BomberLocomotion>(BattleSpawner2.UnitType.Bomber, new Vector3(0f, 0f, -8f));
         HeroLocomotion hero = Red<HeroLocomotion>(BattleSpawner2.UnitType.Hero, new Vector3(30f, 0f, -2f));
         spearman.throwCooldown = bomber.throwCooldown = 100f;
-        UnitHealth[] line = BlueGolems(new Vector3(-30f, 0f, 0f), new Vector3(-30f, 0f, 1f), new Vector3(-30f, 0f, 2f), new Vector3(-30f, 0f, 3f));
+        // The last golem overlaps the spear as it makes its third and last hit.
+        UnitHealth[] line = BlueGolems(new Vector3(-30f, 0f, 0f), new Vector3(-30f, 0f, 1f), new Vector3(-30f, 0f, 2f), new Vector3(-30f, 0f, 3f), new Vector3(-30f, 0f, 2.2f));
         UnitHealth[] blast = BlueGolems(new Vector3(0f, 0f, 0f), new Vector3(2f, 0f, 1.5f), new Vector3(-2f, 0f, 1f), new Vector3(0f, 0f, 7f));
         UnitHealth[] zone = BlueGolems(new Vector3(30f, 0f, 1f), new Vector3(30f, 0f, 9f));
 
@@ -35,7 +36,7 @@ public class UnitTests
         Assert.InRange(first, spearman.minDamage, spearman.maxDamage * spearman.criticalMultiplier);
         Assert.Equal(first * spearman.damageMultiplierPerHit, line[1].totalDamageTaken, 0.01f);
         Assert.Equal(first * spearman.damageMultiplierPerHit * spearman.damageMultiplierPerHit, line[2].totalDamageTaken, 0.01f);
-        Assert.Equal(0f, line[3].totalDamageTaken);
+        Assert.All(line.Skip(3), h => Assert.Equal(0f, h.totalDamageTaken));
         Assert.All(blast.Take(3), h => Assert.InRange(h.totalDamageTaken, bomber.minDamage, bomber.maxDamage * bomber.criticalMultiplier));
         Assert.Equal(0f, blast[3].totalDamageTaken);
         Assert.True(zone[0].totalDamageTaken > hero.superAOEMaxDamagePerTick * hero.superAOECriticalMultiplier);
@@ -67,6 +68,76 @@ public class UnitTests
         Assert.Null(mage.target);
         Assert.InRange(portal.totalDamageTaken, mage.portalMinDamage, mage.portalMaxDamage * mage.criticalMultiplier);
         Assert.Equal(portal.totalDamageTaken, mage.GetComponent<UnitBattleStats>().damageDealt);
+    }
+
+    [Fact]
+    public void PortalStrikesDealOnlyTheirDirectDamageNotTheirClipsToo()
+    {
+        // A seed with which the hero's first strike plays a slash.
+        Scene.Load(seed: 3);
+        SilenceTurrets();
+        HeroLocomotion hero = Red<HeroLocomotion>(BattleSpawner2.UnitType.Hero, new Vector3(-1f, 0f, 37.5f));
+        SpearmanLocomotion spearman = Red<SpearmanLocomotion>(BattleSpawner2.UnitType.Spearman, new Vector3(1f, 0f, 37.5f));
+        hero.portalMinDamage = hero.portalMaxDamage = spearman.portalMinDamage = spearman.portalMaxDamage = 10f;
+        hero.portalCriticalChance = spearman.criticalChance = 0f;
+        hero.portalAttackCooldown = spearman.portalAttackCooldown = 100f;
+        UnitHealth portal = GameObject.FindGameObjectWithTag("BluePortal").GetComponent<UnitHealth>();
+
+        // Each strikes the portal once, then its attack clip plays its damage event.
+        EngineHost.Run(2f);
+
+        Assert.Equal(20f, portal.totalDamageTaken);
+    }
+
+    [Fact]
+    public void MeleeHitsStrikeAnEnemyOfSeveralCollidersOnceAndNeverTheAttacker()
+    {
+        Scene.Load();
+        SpearmanLocomotion spearman = Red<SpearmanLocomotion>(BattleSpawner2.UnitType.Spearman, new Vector3(0f, 0f, -8f));
+        BlueHeroLocomotion blueHero = Spawn(false, BattleSpawner2.UnitType.Hero, new Vector3(20f, 0f, -8f))[0].GetComponent<BlueHeroLocomotion>();
+        blueHero.enabled = false;
+        spearman.swipeMinDamage = spearman.swipeMaxDamage = spearman.extendedStabMinDamage = spearman.extendedStabMaxDamage = 10f;
+        blueHero.comboMinDamage = blueHero.comboMaxDamage = 10f;
+        spearman.criticalChance = blueHero.criticalChance = 0f;
+        // The spearman's own collider is on the layer it attacks, a case its target search allows for.
+        spearman.enemyLayer |= 1 << spearman.gameObject.layer;
+        UnitHealth blueGolem = BlueGolems(new Vector3(0f, 0f, -6.5f))[0];
+        UnitHealth redGolem = RedGolems(new Vector3(20f, 0f, -6.5f))[0];
+        blueGolem.gameObject.AddComponent<SphereCollider>();
+        redGolem.gameObject.AddComponent<SphereCollider>();
+
+        Assert.True(Scene.RunUntil(() => blueGolem.totalDamageTaken > 0f, 2f));
+        blueHero.Hit360();
+
+        Assert.Equal(10f, blueGolem.totalDamageTaken);
+        Assert.Equal(0f, spearman.GetComponent<UnitHealth>().totalDamageTaken);
+        Assert.Equal(10f, redGolem.totalDamageTaken);
+    }
+
+    [Fact]
+    public void BlueHerosEndAttackGivesMovementBackToTheAgentWhenRootMotionWasNotEnded()
+    {
+        Scene.Load();
+        BlueHeroLocomotion hero = Spawn(false, BattleSpawner2.UnitType.Hero, new Vector3(0f, 0f, 20f))[0].GetComponent<BlueHeroLocomotion>();
+        EngineHost.Step();
+
+        hero.StartRootMotionAttack();
+        hero.EndAttack();
+
+        NavMeshAgent agent = hero.GetComponent<NavMeshAgent>();
+        Assert.True(agent.updatePosition && agent.updateRotation);
+        Assert.False(hero.GetComponent<Animator>().applyRootMotion);
+    }
+
+    [Fact]
+    public void RangerBacksAwayAfterAShotAtAnEnemyInsideItsSafeDistance()
+    {
+        Scene.Load();
+        RangerLocomotion ranger = Red<RangerLocomotion>(BattleSpawner2.UnitType.Ranger, new Vector3(0f, 0f, -8f));
+        UnitHealth golem = BlueGolems(new Vector3(0f, 0f, -2f))[0];
+
+        Assert.True(Scene.RunUntil(() => Vector3.Distance(ranger.transform.position, golem.transform.position) > 8.5f, 3f));
+        Assert.True(golem.totalDamageTaken > 0f);
     }
 
     [Fact]
@@ -156,6 +227,15 @@ public class UnitTests
 
         Assert.True(Scene.RunUntil(() => spear == null, spearman.spearLifetime));
         Assert.Equal(spearman.spearLifetime, Time.time - thrownAt, 0.05f);
+    }
+
+    /// <summary>The scene's plain turrets would also shoot units placed near a portal.</summary>
+    static void SilenceTurrets()
+    {
+        foreach (TurretController turret in Object.FindObjectsByType<TurretController>(FindObjectsSortMode.None))
+        {
+            turret.enabled = false;
+        }
     }
 
     /// <summary>
