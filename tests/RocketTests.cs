@@ -14,20 +14,11 @@ public class RocketTests
 
     static int Count(string text, string word) => text.Split(word).Length - 1;
 
-    /// <summary>The plain turrets would also shoot the units placed here; these tests watch only the rockets.</summary>
-    static void SilencePlainTurrets()
-    {
-        foreach (TurretController turret in Object.FindObjectsByType<TurretController>(FindObjectsSortMode.None))
-        {
-            turret.enabled = false;
-        }
-    }
-
     [Fact]
     public void FiftyLikesFireBothRocketTurretsAndLoopTheAlarm()
     {
         Scene.Load();
-        SilencePlainTurrets();
+        Scene.SilencePlainTurrets();
         UnitHealth blue = Scene.Spawn("Blue Golem", new Vector3(8f, 0f, -22f)).GetComponent<UnitHealth>();
         UnitHealth red = Scene.Spawn("Red Golem", new Vector3(8f, 0f, 22f)).GetComponent<UnitHealth>();
         blue.maxHealth = red.maxHealth = 10000f;
@@ -62,7 +53,7 @@ public class RocketTests
     public void FollowerBarrageSendsOneTurretsRocketsAtOneEnemy()
     {
         Scene.Load();
-        SilencePlainTurrets();
+        Scene.SilencePlainTurrets();
         UnitHealth[] units =
         {
             Scene.Spawn("Blue Golem", new Vector3(2f, 0f, -22f)).GetComponent<UnitHealth>(),

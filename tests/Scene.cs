@@ -52,6 +52,15 @@ public static class Scene
     public static GameObject Spawn(string prefabName, Vector3 position) =>
         UnityEngine.Object.Instantiate(Prefab(prefabName), position, Quaternion.identity);
 
+    /// <summary>Switches off the plain turrets, which would also shoot the units a test places.</summary>
+    public static void SilencePlainTurrets()
+    {
+        foreach (TurretController turret in UnityEngine.Object.FindObjectsByType<TurretController>(FindObjectsSortMode.None))
+        {
+            turret.enabled = false;
+        }
+    }
+
     /// <summary>Steps frames until the condition holds or the game seconds run out.</summary>
     public static bool RunUntil(Func<bool> condition, float maxSeconds)
     {

@@ -75,7 +75,7 @@ public class UnitTests
     {
         // A seed with which the hero's first strike plays a slash.
         Scene.Load(seed: 3);
-        SilenceTurrets();
+        Scene.SilencePlainTurrets();
         HeroLocomotion hero = Red<HeroLocomotion>(BattleSpawner2.UnitType.Hero, new Vector3(-1f, 0f, 37.5f));
         SpearmanLocomotion spearman = Red<SpearmanLocomotion>(BattleSpawner2.UnitType.Spearman, new Vector3(1f, 0f, 37.5f));
         hero.portalMinDamage = hero.portalMaxDamage = spearman.portalMinDamage = spearman.portalMaxDamage = 10f;
@@ -227,15 +227,6 @@ public class UnitTests
 
         Assert.True(Scene.RunUntil(() => spear == null, spearman.spearLifetime));
         Assert.Equal(spearman.spearLifetime, Time.time - thrownAt, 0.05f);
-    }
-
-    /// <summary>The scene's plain turrets would also shoot units placed near a portal.</summary>
-    static void SilenceTurrets()
-    {
-        foreach (TurretController turret in Object.FindObjectsByType<TurretController>(FindObjectsSortMode.None))
-        {
-            turret.enabled = false;
-        }
     }
 
     /// <summary>
