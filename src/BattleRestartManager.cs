@@ -109,41 +109,41 @@ public class BattleRestartManager : MonoBehaviour
     {
         // A destroyed portal object counts as fallen even when no UnitHealth was found. A portal
         // whose health component is missing but whose object is alive never counts.
-        bool wasDestroyed = redPortalWasAssigned &&
+        bool redWasDestroyed = redPortalWasAssigned &&
             (redPortal == null ||
             (redPortalHealth != null && redPortalHealth.IsDead()));
 
-        bool greenWasDestroyed = bluePortalWasAssigned &&
+        bool blueWasDestroyed = bluePortalWasAssigned &&
             (bluePortal == null ||
             (bluePortalHealth != null && bluePortalHealth.IsDead()));
 
-        if (!wasDestroyed && !greenWasDestroyed)
+        if (!redWasDestroyed && !blueWasDestroyed)
         {
             return;
         }
 
         // When both fall in the same frame, each portal is reported with the "Both portals
         // destroyed" reason and a separate simultaneous event is added.
-        if (wasDestroyed)
+        if (redWasDestroyed)
         {
             BattleAnalyticsManager.ReportPortalDestroyed(
                 redPortal,
-                greenWasDestroyed ? "Both portals destroyed" : "Red portal destroyed");
+                blueWasDestroyed ? "Both portals destroyed" : "Red portal destroyed");
         }
-        if (greenWasDestroyed)
+        if (blueWasDestroyed)
         {
             BattleAnalyticsManager.ReportPortalDestroyed(
                 bluePortal,
-                wasDestroyed ? "Both portals destroyed" : "Blue portal destroyed");
+                redWasDestroyed ? "Both portals destroyed" : "Blue portal destroyed");
         }
-        if (wasDestroyed && greenWasDestroyed)
+        if (redWasDestroyed && blueWasDestroyed)
         {
             BattleAnalyticsManager.ReportSimultaneousPortalDestruction();
         }
 
-        string reason = wasDestroyed && greenWasDestroyed
+        string reason = redWasDestroyed && blueWasDestroyed
             ? "Both portals destroyed"
-            : wasDestroyed ? "Red portal destroyed" : "Blue portal destroyed";
+            : redWasDestroyed ? "Red portal destroyed" : "Blue portal destroyed";
         // The battle is completed before the restart starts, so the result is recorded before the
         // scene reload.
         BattleAnalyticsManager.CompleteBattle(reason);
