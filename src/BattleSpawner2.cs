@@ -978,10 +978,10 @@ public class BattleSpawner2 : MonoBehaviour
     {
         for (int i = 0; i < navMeshSpawnAttempts; i++)
         {
-            Vector3 random = center + UnityEngine.Random.insideUnitSphere * spawnRadius;
-            random.y = center.y;
+            Vector3 randomPoint = center + UnityEngine.Random.insideUnitSphere * spawnRadius;
+            randomPoint.y = center.y;
 
-            if (NavMesh.SamplePosition(random, out NavMeshHit hit, spawnRadius, NavMesh.AllAreas))
+            if (NavMesh.SamplePosition(randomPoint, out NavMeshHit hit, spawnRadius, NavMesh.AllAreas))
             {
                 GameObject unit = Instantiate(prefab, hit.position, prefab.transform.rotation);
                 // The instance is activated in case the prefab was saved inactive.
