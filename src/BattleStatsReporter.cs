@@ -78,16 +78,16 @@ public class BattleStatsReporter : MonoBehaviour
 
         // Records are never removed, so each dump repeats every unit registered since Start,
         // highest damage first.
-        foreach (var e in finalStats
+        foreach (var record in finalStats
             .OrderByDescending(r => r.damage))
         {
             result +=
-                e.name +
-                " | DMG: " + e.damage.ToString("0") +
-                " | HeroDMG: " + e.damageToHeroes.ToString("0") +
-                " | UnitDMG: " + e.damageToUnits.ToString("0") +
-                " | Kills: " + e.kills +
-                " | Life: " + e.lifetime.ToString("0.0") + "s\n";
+                record.name +
+                " | DMG: " + record.damage.ToString("0") +
+                " | HeroDMG: " + record.damageToHeroes.ToString("0") +
+                " | UnitDMG: " + record.damageToUnits.ToString("0") +
+                " | Kills: " + record.kills +
+                " | Life: " + record.lifetime.ToString("0.0") + "s\n";
         }
 
         result +=
