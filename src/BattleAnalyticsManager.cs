@@ -646,15 +646,14 @@ public class BattleAnalyticsManager : MonoBehaviour
         else if (portalTeam == "Blue")
             bluePortalDestructions++;
 
-        PortalEvent evt = new PortalEvent
+        portalEvents.Add(new PortalEvent
         {
             utc = DateTime.UtcNow,
             battleNumber = currentBattleNumber,
             portalName = portalName,
             portalTeam = portalTeam,
             result = Clean(result)
-        };
-        portalEvents.Add(evt);
+        });
 
         AppendMajorEvent("PORTAL_DESTROYED",
             "Battle=" + currentBattleNumber +
