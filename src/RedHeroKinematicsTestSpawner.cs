@@ -556,11 +556,11 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
     {
         if (enemyDetected) return;
 
-        bool foundByNaturalLogic = HeroTargetsCurrentEnemy();
+        bool detected = HeroTargetsCurrentEnemy();
 
         // If heroLocomotion is missing, neither natural nor forced detection can happen, and the
         // encounter waits until the golem dies.
-        if (!foundByNaturalLogic &&
+        if (!detected &&
             forceTargetAfterTimeout &&
             Time.fixedTime - enemySpawnTime >= naturalDetectionTimeout &&
             heroLocomotion != null)
@@ -571,10 +571,10 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
                 heroObject.transform.position, blueObject.transform.position,
                 "NaturalDetectionTimeout=" + F(naturalDetectionTimeout));
 
-            foundByNaturalLogic = true;
+            detected = true;
         }
 
-        if (!foundByNaturalLogic) return;
+        if (!detected) return;
 
         enemyDetected = true;
         detectionTime = Time.fixedTime;
@@ -1102,7 +1102,7 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
 
         // This measures from detection rather than locomotion start, and therefore includes any
         // reaction delay. Example: 42 m down to 1.2 m over 6 s gives 6.8 m/s.
-        float averageClosingSpeedToDetection =
+        float detectionToContactClosingSpeed =
             detectionToContact > 0f && detectionCenterDistance >= 0f && contactCenterDistance >= 0f
                 ? (detectionCenterDistance - contactCenterDistance) / detectionToContact
                 : 0f;
@@ -1123,7 +1123,7 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
             " | DistanceClosedBeforeLocomotion=" + F(distanceClosedBeforeLocomotion) +
             " | DistanceClosedDuringLocomotion=" + F(distanceClosedDuringLocomotion) +
             " | AverageClosingSpeedToContact=" + F(averageClosingSpeedToContact) +
-            " | DetectionToContactClosingSpeed=" + F(averageClosingSpeedToDetection) +
+            " | DetectionToContactClosingSpeed=" + F(detectionToContactClosingSpeed) +
             " | DetectionToLocomotionTime=" + F(detectionToMove) +
             " | LocomotionToContactTime=" + F(moveToContact) +
             " | DetectionToContactTime=" + F(detectionToContact) +
@@ -1155,9 +1155,6 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
 
         nextConsoleSampleTime = Time.fixedTime + consoleSampleInterval;
 
-        float transformSpeed = lastMeasuredTransformSpeed;
-        float nextGap = GetNextPositionGap();
-
         Debug.Log(
             SAMPLE_LOG +
             "Encounter=" + encounterNumber +
@@ -1175,14 +1172,14 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
             " | ConfiguredSpeed=" + F(heroAgent != null ? heroAgent.speed : 0f) +
             " | AgentVelocity=" + F(lastMeasuredAgentSpeed) +
             " | DesiredVelocity=" + F(lastMeasuredDesiredSpeed) +
-            " | TransformSpeed=" + F(transformSpeed) +
+            " | TransformSpeed=" + F(lastMeasuredTransformSpeed) +
             " | AccelerationSetting=" + F(heroAgent != null ? heroAgent.acceleration : 0f) +
             " | EstimatedAcceleration=" + F(lastEstimatedAcceleration) +
             " | Stopped=" + (heroAgent != null && heroAgent.enabled && heroAgent.isOnNavMesh && heroAgent.isStopped) +
             " | HasPath=" + (heroAgent != null && heroAgent.enabled && heroAgent.isOnNavMesh && heroAgent.hasPath) +
             " | PathPending=" + (heroAgent != null && heroAgent.enabled && heroAgent.isOnNavMesh && heroAgent.pathPending) +
             " | RemainingDistance=" + F(GetRemainingDistance()) +
-            " | NextPositionGap=" + F(nextGap) +
+            " | NextPositionGap=" + F(GetNextPositionGap()) +
             " | AnimatorSpeed=" + F(GetAnimatorSpeedParameter()) +
             " | ApplyRootMotion=" + (heroAnimator != null && heroAnimator.applyRootMotion));
     }
@@ -1256,7 +1253,7 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
     {
         // When either unit is gone, for example when the golem has been destroyed at death, the
         // distance falls back to the two points passed in, and the surface gap is written as -1.
-        float gap = blueObject != null && heroObject != null
+        float centerDistance = blueObject != null && heroObject != null
             ? GetCenterDistance()
             : Vector3.Distance(heroPoint, bluePoint);
 
@@ -1270,7 +1267,7 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
             " | Time=" + F(Time.fixedTime) +
             " | HeroPoint=" + V(heroPoint) +
             " | BluePoint=" + V(bluePoint) +
-            " | CenterDistance=" + F(gap) +
+            " | CenterDistance=" + F(centerDistance) +
             " | SurfaceGap=" + F(surfaceGap) +
             " | ActualTarget=" + GetActualHeroTargetName() +
             " | " + details;
@@ -1285,7 +1282,7 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
                 F(Time.fixedTime),
                 F(heroPoint.x), F(heroPoint.y), F(heroPoint.z),
                 F(bluePoint.x), F(bluePoint.y), F(bluePoint.z),
-                F(gap),
+                F(centerDistance),
                 F(surfaceGap),
                 EscapeCsv(GetActualHeroTargetName()),
                 EscapeCsv(details)));
@@ -1321,8 +1318,7 @@ public class RedHeroKinematicsTestSpawner : MonoBehaviour
         if (heroLocomotion == null || heroLocomotion.target == null || blueHealth == null)
             return false;
 
-        UnitHealth found = FindUnitHealth(heroLocomotion.target.gameObject);
-        return found == blueHealth;
+        return FindUnitHealth(heroLocomotion.target.gameObject) == blueHealth;
     }
 
     private string GetActualHeroTargetName()
