@@ -177,7 +177,7 @@ public class HeroLocomotion : MonoBehaviour
 
     private bool originalAgentUpdatePosition;
     private bool originalAgentUpdateRotation;
-    private float originalAgentSpeed;
+    private float normalAgentSpeed;
     private float prefabAgentSpeed;
     private float originalAgentAcceleration;
     private float originalAgentAngularSpeed;
@@ -199,7 +199,7 @@ public class HeroLocomotion : MonoBehaviour
         {
             originalAgentUpdatePosition = agent.updatePosition;
             originalAgentUpdateRotation = agent.updateRotation;
-            // Kept apart from originalAgentSpeed so OnDisable restores the speed set on the
+            // Kept apart from normalAgentSpeed so OnDisable restores the speed set on the
             // prefab, not movementSpeed. The 0.01 floor keeps later divisions by speed safe.
             prefabAgentSpeed = Mathf.Max(0.01f, agent.speed);
             originalAgentAcceleration = agent.acceleration;
@@ -208,7 +208,7 @@ public class HeroLocomotion : MonoBehaviour
             originalAvoidanceType = agent.obstacleAvoidanceType;
             // The Speed blend parameter is velocity divided by this value, so a hero at 6.5 units
             // per second with movementSpeed 6.5 plays full run.
-            originalAgentSpeed = Mathf.Max(0.01f, movementSpeed);
+            normalAgentSpeed = Mathf.Max(0.01f, movementSpeed);
             ApplyNormalAgentSettings();
             agentSettingsCached = true;
         }
@@ -259,7 +259,7 @@ public class HeroLocomotion : MonoBehaviour
                 agentSettingsCached = true;
             }
 
-            originalAgentSpeed = Mathf.Max(0.01f, movementSpeed);
+            normalAgentSpeed = Mathf.Max(0.01f, movementSpeed);
             ApplyNormalAgentSettings();
         }
 
@@ -667,8 +667,8 @@ public class HeroLocomotion : MonoBehaviour
         float actualSpeed = agent.velocity.magnitude;
         // Normalizes velocity to 0..1: at 3.25 of 6.5 units per second the blend gets 0.5. Values
         // above movementSpeed are clamped to 1.
-        float normalized = originalAgentSpeed > 0.01f
-            ? actualSpeed / originalAgentSpeed
+        float normalized = normalAgentSpeed > 0.01f
+            ? actualSpeed / normalAgentSpeed
             : 0f;
 
         // Small residual velocities while stopping read as idle so the blend does not jitter
@@ -690,7 +690,7 @@ public class HeroLocomotion : MonoBehaviour
 
         float targetSpeed = Mathf.Max(0.01f, movementSpeed);
         agent.speed = targetSpeed;
-        originalAgentSpeed = agent.speed;
+        normalAgentSpeed = agent.speed;
 
         agent.acceleration = Mathf.Max(0.01f, movementAcceleration);
         agent.angularSpeed = Mathf.Max(0.01f, movementAngularSpeed);
