@@ -807,11 +807,11 @@ public class HeroLocomotion : MonoBehaviour
             }
 
             // Squared distance avoids a square root per candidate.
-            float ds = (health.transform.position - transform.position).sqrMagnitude;
+            float distanceSqr = (health.transform.position - transform.position).sqrMagnitude;
 
-            if (ds < closestDistanceSqr)
+            if (distanceSqr < closestDistanceSqr)
             {
-                closestDistanceSqr = ds;
+                closestDistanceSqr = distanceSqr;
                 bestTarget = health.transform;
             }
         }
