@@ -1267,15 +1267,13 @@ public class HeroLocomotion : MonoBehaviour
 
         foreach (Collider enemyCollider in enemies)
         {
-            Collider col = enemyCollider;
-
-            if (col == null)
+            if (enemyCollider == null)
             {
                 continue;
             }
 
-            Physics.IgnoreCollision(myCollider, col, true);
-            ignoredEnemyColliders.Add(col);
+            Physics.IgnoreCollision(myCollider, enemyCollider, true);
+            ignoredEnemyColliders.Add(enemyCollider);
         }
     }
 
