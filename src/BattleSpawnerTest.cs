@@ -824,8 +824,8 @@ public class BattleSpawnerTest : MonoBehaviour
 
     private void LogMetrics(float elapsed)
     {
-        int alliesAlive = CountAliveUnits(redUnits);
-        int enemiesAlive = CountAliveUnits(blueUnits);
+        int redAlive = CountAliveUnits(redUnits);
+        int blueAlive = CountAliveUnits(blueUnits);
         int activeAgents = CountActiveNavMeshAgents();
         int bomberCount = CountAliveByType(UnitType.Bomber);
         int bombCount = FindObjectsOfType<BomberProjectile>().Length;
@@ -840,7 +840,7 @@ public class BattleSpawnerTest : MonoBehaviour
         int gcDelta = GetTotalGCCollections() - stageStartGCCollections;
 
         Debug.Log(
-            $"[STRESS] Stage={currentStageName} | Time={elapsed.ToString("0.0", Invariant)}s | AliveRed={alliesAlive} | AliveBlue={enemiesAlive} | Agents={activeAgents} | Bombers={bomberCount} | Bombs={bombCount} | Spears={spearCount} | AvgFPS={averageFps.ToString("0.0", Invariant)} | WindowFPS={windowAverageFps.ToString("0.0", Invariant)} | WorstFrameMS={stageWorstFrameMs.ToString("0.0", Invariant)} | WindowWorstMS={intervalWorstFrameMs.ToString("0.0", Invariant)} | AllocMB={BytesToMB(allocated)} | ReservedMB={BytesToMB(reserved)} | MonoMB={BytesToMB(mono)} | GC={gcDelta} | Warnings={warningCount - stageStartWarnings} | Errors={errorCount - stageStartErrors} | Exceptions={exceptionCount - stageStartExceptions}");
+            $"[STRESS] Stage={currentStageName} | Time={elapsed.ToString("0.0", Invariant)}s | AliveRed={redAlive} | AliveBlue={blueAlive} | Agents={activeAgents} | Bombers={bomberCount} | Bombs={bombCount} | Spears={spearCount} | AvgFPS={averageFps.ToString("0.0", Invariant)} | WindowFPS={windowAverageFps.ToString("0.0", Invariant)} | WorstFrameMS={stageWorstFrameMs.ToString("0.0", Invariant)} | WindowWorstMS={intervalWorstFrameMs.ToString("0.0", Invariant)} | AllocMB={BytesToMB(allocated)} | ReservedMB={BytesToMB(reserved)} | MonoMB={BytesToMB(mono)} | GC={gcDelta} | Warnings={warningCount - stageStartWarnings} | Errors={errorCount - stageStartErrors} | Exceptions={exceptionCount - stageStartExceptions}");
 
         // Window values restart after each console line, so WindowFPS covers only the last
         // interval.
