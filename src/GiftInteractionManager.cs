@@ -261,9 +261,8 @@ public class GiftInteractionManager : MonoBehaviour
         // Any team other than "Blue" reads the red bonus, so callers must pass a team that has
         // already been validated.
         WaveBonus bonus = team == "Blue" ? blueBonus : redBonus;
-        int value = GetBonusValue(bonus, unitType);
 
-        BattleDashboardUI.Instance.SetBonusCount(team, unitType, value, pop);
+        BattleDashboardUI.Instance.SetBonusCount(team, unitType, GetBonusValue(bonus, unitType), pop);
     }
 
     private int GetBonusValue(WaveBonus bonus, BattleSpawner2.UnitType unitType)
