@@ -303,7 +303,7 @@ public class BlueHeroLocomotion : MonoBehaviour
             enemyLayer
         );
 
-        float closestDistance = Mathf.Infinity;
+        float closestSqrDistance = Mathf.Infinity;
         Transform closestTarget = null;
 
         foreach (Collider hit in hits)
@@ -334,11 +334,11 @@ public class BlueHeroLocomotion : MonoBehaviour
             }
 
             // Squared distance, compared only against other squared distances.
-            float distance = (targetHealth.transform.position - transform.position).sqrMagnitude;
+            float sqrDistance = (targetHealth.transform.position - transform.position).sqrMagnitude;
 
-            if (distance < closestDistance)
+            if (sqrDistance < closestSqrDistance)
             {
-                closestDistance = distance;
+                closestSqrDistance = sqrDistance;
                 closestTarget = targetHealth.transform;
             }
         }
