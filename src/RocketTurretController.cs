@@ -546,17 +546,14 @@ public class RocketTurretController : MonoBehaviour
         if (targetVelocity.sqrMagnitude <= 0.1f)
             return 0f;
 
-        Vector3 toTarget =
-            currentTarget.position - shootPoint.position;
+        Vector3 toTargetDirection =
+            (currentTarget.position - shootPoint.position).normalized;
 
-        Vector3 forwardFlat =
-            toTarget.normalized;
-
-        Vector3 moveFlat =
+        Vector3 moveDirection =
             targetVelocity.normalized;
 
         float angle =
-            Vector3.Angle(forwardFlat, moveFlat);
+            Vector3.Angle(toTargetDirection, moveDirection);
 
         // Near 90 degrees means the target is crossing the turret's line.
         // At those angles, give the interception point a little extra forward bias.
