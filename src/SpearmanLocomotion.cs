@@ -224,9 +224,9 @@ public class SpearmanLocomotion : MonoBehaviour
             // The path is recomputed only when the target moved more than
             // destinationUpdateDistance from the last destination, and at most once per
             // pathUpdateTime.
-            Vector3 sqrDestinationDifference = target.position - agent.destination;
+            Vector3 destinationDifference = target.position - agent.destination;
 
-            if (sqrDestinationDifference.sqrMagnitude > destinationUpdateDistance * destinationUpdateDistance)
+            if (destinationDifference.sqrMagnitude > destinationUpdateDistance * destinationUpdateDistance)
                 agent.SetDestination(target.position);
 
             pathTimer = pathUpdateTime;
@@ -331,9 +331,9 @@ public class SpearmanLocomotion : MonoBehaviour
 
         if (pathTimer <= 0f)
         {
-            Vector3 sqrDestinationDifference = portalPoint - agent.destination;
+            Vector3 destinationDifference = portalPoint - agent.destination;
 
-            if (sqrDestinationDifference.sqrMagnitude > destinationUpdateDistance * destinationUpdateDistance)
+            if (destinationDifference.sqrMagnitude > destinationUpdateDistance * destinationUpdateDistance)
                 agent.SetDestination(portalPoint);
 
             pathTimer = pathUpdateTime;
