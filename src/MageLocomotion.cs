@@ -144,7 +144,6 @@ public class MageLocomotion : MonoBehaviour
             (target.position - transform.position).sqrMagnitude;
 
         float castRangeSqr = castRange * castRange;
-        float minimumSafeDistanceSqr = minimumSafeDistance * minimumSafeDistance;
 
         // While a cast is playing the mage stays in CastTarget even if the target walks out of
         // range, so the animation and its CastSpell event are not cut short by movement.
